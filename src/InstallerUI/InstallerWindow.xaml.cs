@@ -188,10 +188,10 @@ namespace InstallerUI
             }
             if (e.Percent >= 100)
             {
-                // On a report of 100 or more, this loop repeats the last text once a second while
-                // the limit stays at or below 100. Nothing shown here changes the limit, so the
-                // calling thread stays in this loop.
-                while (InstallProgressLimit <= 100)
+                // On a report of 100 or more, the last text is shown once more at the limit and
+                // held for a second, so the full bar is seen before the call returns and the
+                // finish screen follows.
+                if (InstallProgressLimit <= 100)
                 {
                     Application.Current.Dispatcher.Invoke(new Action(() => { UpdateProgress(e.Text, InstallProgressLimit); }));
                     Thread.Sleep(1000);
@@ -228,7 +228,7 @@ namespace InstallerUI
 
         public void InitializeUpdateScreen1()
         {
-            ShowScreen(UpgradeScreen1);
+            InitializeUpgradeScreen1(this, null);
         }
 
         public async void InitializeUninstallScreen(bool uninstallP360)
