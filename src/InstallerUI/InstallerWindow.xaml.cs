@@ -217,8 +217,8 @@ namespace InstallerUI
             ShowScreen(DotNetScreen);
 
             // The runtime install callback runs on the UI thread before the window closes.
-            DotNetYesButton.Click += (e, s) => { _idn(); this.Close(); };
-            DotNetNoButton.Click += (e, s) => { this.Close(); };
+            DotNetYesButton.Click += (sender, e) => { _idn(); this.Close(); };
+            DotNetNoButton.Click += (sender, e) => { this.Close(); };
         }
 
         public void InitializeInstallScreen1()
@@ -280,8 +280,8 @@ namespace InstallerUI
             MasterWindow.WindowStyle = WindowStyle.None;
             MasterWindow.Visibility = Visibility.Visible;
 
-            HeaderGrid.MouseLeftButtonDown += (e, s) => { DragMove(); };
-            closeButton.Click += (e, s) => { Close(); };
+            HeaderGrid.MouseLeftButtonDown += (sender, e) => { DragMove(); };
+            closeButton.Click += (sender, e) => { Close(); };
         }
 
         public void InitializeLocale(Locale locale)
