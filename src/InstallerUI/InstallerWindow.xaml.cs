@@ -195,7 +195,7 @@ namespace InstallerUI
                 {
                     Application.Current.Dispatcher.Invoke(new Action(() => { UpdateProgress(e.Text, InstallProgressLimit); }));
                     Thread.Sleep(1000);
-                };
+                }
             }
         }
 
@@ -367,11 +367,10 @@ namespace InstallerUI
                 gridItem.Children.Add(flagImg);
 
                 RadioButton locale_button = new RadioButton();
-                string tmpResName = string.Format("Language_{0}", locale);
 
-                var tmpRes = InstallerNUPUI.Properties.Resources.ResourceManager.GetString(tmpResName);
-                if (tmpRes != null)
-                    locale_button.Content = tmpRes;
+                var languageName = InstallerNUPUI.Properties.Resources.ResourceManager.GetString(string.Format("Language_{0}", locale));
+                if (languageName != null)
+                    locale_button.Content = languageName;
                 else
                     locale_button.Content = $"Language_{locale}";
 
@@ -508,9 +507,8 @@ namespace InstallerUI
         {
             System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
             dlg.SelectedPath = this.InstallFolder;
-            var val = dlg.ShowDialog();
 
-            if (val == System.Windows.Forms.DialogResult.OK)
+            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // The chosen path is kept only if validation returns a non-empty path; otherwise
                 // the previous folder stays.
